@@ -1,0 +1,6 @@
+namespace IxlaVel.Desktop.Data.Sync
+{
+    internal class Class1
+    {
+    }
+}
