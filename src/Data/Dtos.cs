@@ -1,5 +1,5 @@
 using System;
-using IxlaVel.Desktop.Database;
+using static IxlaVel.Desktop.Data.Database;
 
 namespace IxlaVel.Desktop.Data
 {

@@ -1,7 +1,7 @@
 using System.Net.Http;
 using System.Text.Json;
 using BCrypt.Net;
-using IxlaVel.Desktop.Database;
+using static IxlaVel.Desktop.Data.Database;
 
 namespace IxlaVel.Desktop.Data
 {

@@ -26,7 +26,7 @@ namespace IxlaVel.Desktop.Data.Sync
             _http = new HttpClient();
 
             var dbPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ixlavel.db");
-            _connectionString = $"Data Source={dbPath};Version=3;";
+            _connectionString = $"Data Source={dbPath};Version=3;Foreign Keys=False;";
 
             _usersSync = new UsersSync(_http, _connectionString, _log);
             _areasSync = new AreasSync(_http, _connectionString, _log);

@@ -14,7 +14,7 @@ namespace IxlaVel.Desktop.Data.Sync
         private readonly string _connectionString;
         private readonly Action<string> _log;
 
-        private const string ApiUrl = "https://portal.example/api/syncPayments.php";
+        private static string ApiUrl => Database.PortalBaseUrl + "/api/syncPayments.php";
 
         public PaymentsSync(HttpClient http, string connectionString, Action<string> log)
         {

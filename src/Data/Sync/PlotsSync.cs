@@ -15,7 +15,7 @@ namespace IxlaVel.Desktop.Data.Sync
         private readonly string _connectionString;
         private readonly Action<string> _log;
 
-        private const string ApiUrl = "https://portal.example/api/syncPlots.php";
+        private static string ApiUrl => Database.PortalBaseUrl + "/api/syncPlots.php";
 
         public PlotsSync(HttpClient http, string connectionString, Action<string> log)
         {

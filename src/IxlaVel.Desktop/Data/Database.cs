@@ -6,6 +6,8 @@ using System.Globalization;
 using System.Linq;
 using System.Text;
 using System.IO;
+using static IxlaVel.Desktop.Data.Sync.ClientsSync;
+using static IxlaVel.Desktop.Data.Sync.DiscountsSync;
 
 namespace IxlaVel.Desktop.Data
 {
@@ -13,7 +15,13 @@ namespace IxlaVel.Desktop.Data
     {
         // Always point to the same folder as the .exe (bin\Debug\net8.0-windows\)
         private static readonly string DbPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ixlavel.db");
-        private static readonly string ConnectionString = $"Data Source={DbPath};Version=3;";
+        private static readonly string ConnectionString = $"Data Source={DbPath};Version=3;Foreign Keys=False;";
+
+        // PORTAL ADDRESS: the IXLAVEL_API_URL setting, read each time so it can be changed at run time
+        public static string PortalBaseUrl =>
+            (string.IsNullOrWhiteSpace(Environment.GetEnvironmentVariable("IXLAVEL_API_URL"))
+                ? "https://portal.example"
+                : Environment.GetEnvironmentVariable("IXLAVEL_API_URL")!).TrimEnd('/');
 
         // HELPER TO GENERATE UTC TIMESTAMP
         private static string NowIsoUtc()
@@ -59,7 +67,8 @@ namespace IxlaVel.Desktop.Data
                     Id INTEGER PRIMARY KEY AUTOINCREMENT,
                     Name TEXT NOT NULL,
                     Description TEXT,
-                    BasePricePerPlot REAL
+                    BasePricePerPlot REAL,
+                    AreasLastModified TEXT
                 );
             ";
             using (var cmd = new SQLiteCommand(createAreas, conn))
@@ -76,6 +85,7 @@ namespace IxlaVel.Desktop.Data
         BuyerName TEXT,
         Notes     TEXT,
         ClientId  INTEGER,                    -- NEW
+        PlotsLastModified TEXT,
         FOREIGN KEY (AreaId)   REFERENCES Areas(Id),
         FOREIGN KEY (ClientId) REFERENCES Clients(Id)
     );
@@ -115,7 +125,8 @@ namespace IxlaVel.Desktop.Data
                     TimesUsed INT NOT NULL DEFAULT 0,
                     IsActive INTEGER NOT NULL DEFAULT 1,
                     CreatedByUserId INT NULL,
-                    CreatedAt DATETIME NOT NULL DEFAULT (CURRENT_TIMESTAMP)
+                    CreatedAt DATETIME NOT NULL DEFAULT (CURRENT_TIMESTAMP),
+                    DiscountsLastModified TEXT
                 );
             ";
             using (var cmd = new SQLiteCommand(createDiscounts, conn))
@@ -145,7 +156,8 @@ namespace IxlaVel.Desktop.Data
                     ClientId TEXT,
                     Surname TEXT,
                     FirstName TEXT,
-                    OtherName TEXT
+                    OtherName TEXT,
+                    ClientsLastModified TEXT
                 );
             ";
             using (var cmd = new SQLiteCommand(createClients, conn))
@@ -169,6 +181,7 @@ namespace IxlaVel.Desktop.Data
                     Status TEXT NOT NULL DEFAULT 'Active',
                     CreatedAt TEXT NOT NULL DEFAULT (CURRENT_TIMESTAMP),
                     ContractId TEXT,
+                    ClientContractsLastModified TEXT,
                     FOREIGN KEY (ClientId) REFERENCES Clients(Id),
                     FOREIGN KEY (PlotId) REFERENCES Plots(Id)
                 );
@@ -187,6 +200,10 @@ namespace IxlaVel.Desktop.Data
                     Reference TEXT,
                     Notes TEXT,
                     CreatedAt TEXT NOT NULL DEFAULT (CURRENT_TIMESTAMP),
+                    InvoiceNumber TEXT,
+                    Uuid TEXT,
+                    IsDeleted INTEGER NOT NULL DEFAULT 0,
+                    LastModified TEXT,
                     FOREIGN KEY (ContractId) REFERENCES ClientContracts(Id)
                 );
             ";
@@ -1133,8 +1150,10 @@ namespace IxlaVel.Desktop.Data
                     }
                     else
                     {
-                        // last-ditch attempt for weird types
-                        int.TryParse(Convert.ToString(val), out raw);
+                        // last-ditch attempt for weird types; text such as "Sold" as GetPlotsByArea reads it
+                        if (!int.TryParse(Convert.ToString(val), out raw) &&
+                            Enum.TryParse<PlotStatus>(Convert.ToString(val), true, out var named))
+                            raw = (int)named;
                     }
                 }
 

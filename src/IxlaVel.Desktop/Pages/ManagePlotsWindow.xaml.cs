@@ -71,7 +71,7 @@ namespace IxlaVel.Desktop.Pages
             if (plot == null) return;
 
             // Show warning for non-available plots
-            if (plot.Status != PlotStatus.Available)
+            if (plot.Status != Database.PlotStatus.Available)
             {
                 MessageBox.Show(
                     $"Only available plots can be deleted.\n\nThis plot is currently {plot.Status}.",

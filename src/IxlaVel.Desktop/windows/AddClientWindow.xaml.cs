@@ -377,18 +377,18 @@ namespace IxlaVel.Desktop.Windows
             try
             {
                 contractNumericId = Database.InsertClientContract(
-                    clientNumericId: clientNumericId,
+                    clientId: clientNumericId,
                     plotId: plotId,
-                    basePlotPrice: _basePlotPrice,
+                    originalPrice: _basePlotPrice,
                     discountCode: discountCode,
                     discountType: discountType,
                     discountValue: discountValue,
                     discountAmount: _discountAmount,
                     finalPrice: _finalPrice,
-                    paymentMode: paymentMode,
-                    installmentMonths: installmentMonths,
+                    planType: paymentMode,
+                    planMonths: installmentMonths,
                     monthlyAmount: monthlyAmount,
-                    staffUserId: null
+                    contractId: null
                 );
 
                 var contractId = GenerateContractId(contractNumericId);
@@ -502,7 +502,7 @@ namespace IxlaVel.Desktop.Windows
                 using (var httpClient = new HttpClient())
                 {
                     var content = new StringContent(jsonData, System.Text.Encoding.UTF8, "application/json");
-                    string url = "https://portal.example/api/send_new_client_emails.php";
+                    string url = Database.PortalBaseUrl + "/api/send_new_client_emails.php";
                     
                     await httpClient.PostAsync(url, content);
                 }

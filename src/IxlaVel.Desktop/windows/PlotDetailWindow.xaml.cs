@@ -3,7 +3,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media.Animation;
 using System.Windows.Threading;
-using IxlaVel.Desktop.ViewModels;
 using IxlaVel.Desktop.Data;
 
 namespace IxlaVel.Desktop

@@ -503,7 +503,7 @@ namespace IxlaVel.Desktop.Windows
                         var json = System.Text.Json.JsonSerializer.Serialize(payload);
                         using var http = new System.Net.Http.HttpClient();
                         var content = new System.Net.Http.StringContent(json, System.Text.Encoding.UTF8, "application/json");
-                        var url = "https://portal.example/api/send_payment_recorded_emails.php";
+                        var url = Database.PortalBaseUrl + "/api/send_payment_recorded_emails.php";
                         _ = await http.PostAsync(url, content);
                     }
                     catch { }

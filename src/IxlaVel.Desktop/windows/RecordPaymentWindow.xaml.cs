@@ -445,7 +445,7 @@ namespace IxlaVel.Desktop.Windows
                         using var client = new HttpClient();
                         var content = new StringContent(jsonData, Encoding.UTF8, "application/json");
 
-                        string endpoint = "https://portal.example/api/send_payment_recorded_emails.php";
+                        string endpoint = IxlaVel.Desktop.Data.Database.PortalBaseUrl + "/api/send_payment_recorded_emails.php";
                         var response = await client.PostAsync(endpoint, content);
                     }
                     catch

@@ -4,6 +4,8 @@ using System.Text;
 using System.Text.Json;
 using System.Threading.Tasks;
 using System;
+using static IxlaVel.Desktop.Data.Sync.ClientsSync;
+using static IxlaVel.Desktop.Data.Sync.DiscountsSync;
 
 namespace IxlaVel.Desktop.Data
 {
@@ -13,7 +15,7 @@ namespace IxlaVel.Desktop.Data
     public class SyncService
     {
         private readonly HttpClient _http;
-        private const string ApiBaseUrl = "https://portal.sync-host.example/api/sync.php";
+        private static string ApiBaseUrl => Database.PortalBaseUrl + "/api/sync.php";
 
         private readonly Action<string> _log;
 

@@ -24,7 +24,7 @@ namespace IxlaVel.Desktop.Data.Sync
 
         private void Log(string message) => _log($"[{DateTime.Now:HH:mm:ss}] {message}");
 
-        private const string ApiUrl = "https://sync-server.example/api/syncClients.php";
+        private static string ApiUrl => Database.PortalBaseUrl + "/api/syncClients.php";
 
         private string NowIsoUtc() => DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ");
 

@@ -15,7 +15,7 @@ namespace IxlaVel.Desktop.Data.Sync
         private readonly string _connectionString;
         private readonly Action<string> _log;
 
-        private const string ApiUrl = "https://portal.example/api/syncContracts.php";
+        private static string ApiUrl => Database.PortalBaseUrl + "/api/syncContracts.php";
 
         public class ContractSyncDto
         {

@@ -27,7 +27,7 @@ namespace IxlaVel.Desktop.Data.Sync
         private readonly string _connectionString;
         private readonly Action<string> _log;
 
-        private const string ApiUrl = "https://portal.example/api/syncUsers.php";
+        private static string ApiUrl => Database.PortalBaseUrl + "/api/syncUsers.php";
 
         public UsersSync(
             HttpClient http,

@@ -14,8 +14,8 @@ namespace IxlaVel.Desktop.Data.Sync
         private readonly string _connectionString;
         private readonly Action<string> _log;
 
-        private const string ApiUrl =
-            "https://portal.sync-host.example/api/syncAreas.php";
+        private static string ApiUrl =>
+            Database.PortalBaseUrl + "/api/syncAreas.php";
 
         public AreasSync(HttpClient http, string connectionString, Action<string> log)
         {
