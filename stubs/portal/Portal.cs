@@ -68,7 +68,7 @@ namespace IxlaVel.PortalStub
                 if (path is "/api/send_new_client_emails.php" or "/api/send_payment_recorded_emails.php")
                 {
                     var mail = JsonNode.Parse(body)!;
-                    Console.WriteLine($"E-mail {path[9..^4]} to {mail["client"]?["email"]} ({mail["client"]?["full_name"]}): {body}");
+                    Console.WriteLine($"E-mail {path[5..^4]} to {mail["client"]?["email"]} ({mail["client"]?["full_name"]}): {body}");
                     answer = "{\"status\":\"sent\"}";
                 }
                 else if (string.IsNullOrEmpty(entity))

@@ -180,6 +180,17 @@ namespace IxlaVel.Desktop.Tests
             Assert.Equal(("CL-000001", "Okafor Ada", "Lekki Gardens", "A1", 200000m, new DateTime(2026, 12, 1)),
                 (info.ClientCode, info.ClientName, info.AreaName, info.PlotCode, info.Amount, info.PaymentDate));
             Assert.Equal(300000m, Database.GetTotalPaidBeforePayment(second));
+
+            // The pages fill these beside the program: the logo's address, then the data before </head>.
+            var dir = AppDomain.CurrentDomain.BaseDirectory;
+            Assert.True(File.Exists(Path.Combine(dir, "Assets", "ixlavel-logo.png")));
+            foreach (var (file, data) in new[] { ("receipt.html", "window.RECEIPT_DATA"), ("report.html", "window.REPORT_DATA") })
+            {
+                var html = File.ReadAllText(Path.Combine(dir, "Templates", file));
+                Assert.Contains("{{LOGO_PATH}}", html);
+                Assert.Contains("</head>", html);
+                Assert.Contains(data, html);
+            }
         }
 
         [Fact]
