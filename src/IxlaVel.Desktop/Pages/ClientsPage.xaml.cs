@@ -269,7 +269,7 @@ namespace IxlaVel.Desktop.Pages
             {
                 Owner = Window.GetWindow(this)
             };
-            if (window.ShowDialog() == true)
+            if (window.CanOpen && window.ShowDialog() == true)
             {
                 UpdateClientSummary();
                 LoadClientPayments();
