@@ -15,6 +15,7 @@ namespace IxlaVel.Desktop.Tests
     internal static class TestDb
     {
         public static readonly string DbPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ixlavel.db");
+        private static readonly string ConnectionString = $"Data Source={DbPath};Version=3;Foreign Keys=False;";
 
         [ModuleInitializer]
         internal static void UseInvariantCulture()
@@ -34,7 +35,7 @@ namespace IxlaVel.Desktop.Tests
 
         public static object? Scalar(string sql)
         {
-            using var conn = new SQLiteConnection($"Data Source={DbPath};Version=3;Foreign Keys=False;");
+            using var conn = new SQLiteConnection(ConnectionString);
             conn.Open();
             using var cmd = new SQLiteCommand(sql, conn);
             return cmd.ExecuteScalar();
@@ -78,7 +79,7 @@ namespace IxlaVel.Desktop.Tests
         // A payment written the way RecordPaymentWindow and RecordPaymentDashboardWindow write it.
         public static int Pay(int contractId, decimal amount, string date)
         {
-            using var conn = new SQLiteConnection($"Data Source={DbPath};Version=3;Foreign Keys=False;");
+            using var conn = new SQLiteConnection(ConnectionString);
             conn.Open();
             using var insert = new SQLiteCommand(@"
                 INSERT INTO ClientPayments

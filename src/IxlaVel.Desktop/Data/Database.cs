@@ -18,10 +18,14 @@ namespace IxlaVel.Desktop.Data
         private static readonly string ConnectionString = $"Data Source={DbPath};Version=3;Foreign Keys=False;";
 
         // PORTAL ADDRESS: the IXLAVEL_API_URL setting, read each time so it can be changed at run time
-        public static string PortalBaseUrl =>
-            (string.IsNullOrWhiteSpace(Environment.GetEnvironmentVariable("IXLAVEL_API_URL"))
-                ? "https://portal.example"
-                : Environment.GetEnvironmentVariable("IXLAVEL_API_URL")!).TrimEnd('/');
+        public static string PortalBaseUrl
+        {
+            get
+            {
+                var url = Environment.GetEnvironmentVariable("IXLAVEL_API_URL");
+                return (string.IsNullOrWhiteSpace(url) ? "https://portal.example" : url).TrimEnd('/');
+            }
+        }
 
         // HELPER TO GENERATE UTC TIMESTAMP
         private static string NowIsoUtc()
