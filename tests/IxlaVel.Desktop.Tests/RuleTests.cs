@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using IxlaVel.Desktop.Data;
+using IxlaVel.Desktop.Data.Sync;
 using Xunit;
 
 namespace IxlaVel.Desktop.Tests
@@ -20,6 +21,7 @@ namespace IxlaVel.Desktop.Tests
             AddUser("ada", "Admin", BCrypt.Net.BCrypt.HashPassword("pw-ada"));
             AddUser("php", "Staff", "$2y$" + BCrypt.Net.BCrypt.HashPassword("pw-php").Substring(4));
             AddUser("old", "Staff", "pw-old");
+            AddUser("synced", "Staff", "");
 
             Assert.Equal("ada", Database.GetUserForLogin("ada", "pw-ada")?.Username);
             Assert.Equal("ada", Database.GetUserForLogin(" ADA@Example.com ", "pw-ada")?.Username);
@@ -28,6 +30,7 @@ namespace IxlaVel.Desktop.Tests
             Assert.Null(Database.GetUserForLogin("ada", "wrong"));
             Assert.Null(Database.GetUserForLogin("old", "wrong"));
             Assert.Null(Database.GetUserForLogin("nobody", "pw-ada"));
+            Assert.Null(Database.GetUserForLogin("synced", ""));
         }
 
         [Fact]
@@ -105,6 +108,62 @@ namespace IxlaVel.Desktop.Tests
 
             Assert.Equal("Newer server name", Database.GetAreas().Single(a => a.Id == localId).Name);
             Assert.Equal(("Newer", 1), (Database.GetUsers()[0].FullName, Database.GetUsers().Count));
+        }
+
+        [Fact]
+        public void UpsertFromServer_LocalEditsBeatAServerCopyOlderThanThem()
+        {
+            Database.UpsertUsersFromServer(new List<Database.UserSyncDto>
+            {
+                new() { Id = 1, Username = "ada", FullName = "Ada", Email = "x", Role = "Staff", PasswordHash = "pw-1", LastModified = "2020-01-01T00:00:00Z" },
+                new() { Id = 2, Username = "bola", FullName = "Bola", Email = "x", Role = "Staff", PasswordHash = "pw-1", LastModified = "2020-01-01T00:00:00Z" }
+            });
+            Database.UpsertDiscountsFromServer(new List<DiscountsSync.DiscountSyncDto>
+            {
+                new() { Id = 1, Name = "Launch", Code = "SAVE10", Type = "PERCENTAGE", PercentageValue = "10", IsActive = 1, LastModified = "2020-01-01T00:00:00Z" }
+            });
+
+            var ada = Database.GetUsers().Single(u => u.Id == 1);
+            ada.Role = "Admin";
+            Database.UpdateUser(ada);
+            Database.UpdateUserPassword(2, "pw-2");
+            var discount = Database.GetDiscountByCode("SAVE10")!;
+            discount.PercentageValue = 15m;
+            Database.UpdateDiscount(discount);
+
+            // The portal's copies, changed on another desk before these edits.
+            Database.UpsertUsersFromServer(new List<Database.UserSyncDto>
+            {
+                new() { Id = 1, Username = "ada", FullName = "Ada", Email = "x", Role = "Staff", PasswordHash = "pw-1", LastModified = "2021-01-01T00:00:00Z" },
+                new() { Id = 2, Username = "bola", FullName = "Bola", Email = "x", Role = "Staff", PasswordHash = "pw-1", LastModified = "2021-01-01T00:00:00Z" }
+            });
+            Database.UpsertDiscountsFromServer(new List<DiscountsSync.DiscountSyncDto>
+            {
+                new() { Id = 1, Name = "Launch", Code = "SAVE10", Type = "PERCENTAGE", PercentageValue = "10", IsActive = 1, LastModified = "2021-01-01T00:00:00Z" }
+            });
+
+            Assert.Equal("Admin", Database.GetUsers().Single(u => u.Id == 1).Role);
+            Assert.NotNull(Database.GetUserForLogin("bola", "pw-2"));
+            Assert.Equal(15m, Database.GetDiscountByCode("SAVE10")!.PercentageValue);
+        }
+
+        [Fact]
+        public void DeletedPayments_AreNotCountedOrListed()
+        {
+            var sale = TestDb.Sale(price: 1000000m, months: 10);
+            TestDb.Pay(sale.ContractId, 100000m, "2026-11-01");
+            var deleted = TestDb.Pay(sale.ContractId, 300000m, "2026-11-15");
+            var last = TestDb.Pay(sale.ContractId, 200000m, "2026-12-01");
+            TestDb.Scalar($"UPDATE ClientPayments SET IsDeleted = 1 WHERE Id = {deleted}");
+
+            Assert.Equal(700000m, Database.GetOutstandingBalance());
+            Assert.Equal(300000m, Database.GetTotalPaymentsAmount());
+            Assert.Equal(100000m, Database.GetTotalPaidBeforePayment(last));
+            Assert.Equal(300000m, Database.GetSalesContracts()[0].AmountPaid);
+            Assert.Equal(300000m, Database.GetClientFinancialSummary(sale.ClientId).AmountPaid);
+            Assert.Equal(300000m, Database.GetPlotDetail(sale.PlotId)!.AmountPaid);
+            Assert.Equal(2, Database.GetClientPayments(sale.ClientId).Count);
+            Assert.Equal(2, Database.GetPaymentsWithDetails().Count);
         }
 
         [Fact]

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
@@ -124,6 +125,56 @@ namespace IxlaVel.Desktop.Tests
             Assert.Equal("Okafor Ada", Assert.Single(Database.GetSalesContracts()).ClientName);
             Assert.Equal((10m, true), (Database.GetDiscountByCode("SAVE10")!.PercentageValue, Database.GetDiscountByCode("SAVE10")!.IsActive));
             Assert.NotNull(Database.GetUserForLogin("admin", "admin123"));
+        }
+
+        [Fact]
+        public async Task Sync_TakesClientsContractsAndPaymentsSentWithoutACreationDate()
+        {
+            using (var http = new HttpClient())
+            {
+                foreach (var (entity, row) in new[]
+                {
+                    ("Clients", "{\"Id\":5,\"FullName\":\"Uche Eze\"}"),
+                    ("Contracts", "{\"Id\":6,\"ClientId\":5,\"PlotId\":7,\"OriginalPrice\":\"500\",\"FinalPrice\":\"500\",\"PlanType\":\"Full\"}"),
+                    ("Payments", "{\"Id\":8,\"ContractId\":6,\"PaymentDate\":\"2026-12-01\",\"Amount\":\"200\"}")
+                })
+                    await http.PostAsync($"{_url}/api/sync{entity}.php?direction=push", new StringContent($"[{row}]", Encoding.UTF8, "application/json"));
+            }
+
+            await Sync(new NewSyncOrchestrator(_ => { }));
+
+            var summary = Database.GetClientFinancialSummary(5);
+            Assert.Equal((1, 500m, 200m), (summary.TotalPlots, summary.TotalValue, summary.AmountPaid));
+            Assert.NotEqual(DateTime.MinValue, Database.GetClientById(5)!.CreatedAt);
+
+            TestDb.Reset();
+            await Sync(new LegacySyncOrchestrator(_ => { }));
+
+            Assert.Equal("Uche Eze", Database.GetClientById(5)!.FullName);
+            Assert.Equal(1, Database.GetClientFinancialSummary(5).TotalPlots);
+        }
+
+        [Fact]
+        public async Task Sync_AmountsRoundTripUnderADecimalCommaCulture()
+        {
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            Database.InsertDiscount(new DiscountDto { Name = "Launch", Code = "SAVE12", Type = "PERCENTAGE", PercentageValue = 12.5m, IsActive = true });
+            var sale = TestDb.Sale(price: 1500.75m, months: 0);
+            Database.InsertClientPayment(new ClientPaymentDto { ContractId = sale.ContractId, PaymentDate = new DateTime(2026, 12, 1), Amount = 100.25m, Method = "Cash" });
+
+            await Sync(new NewSyncOrchestrator(_ => { }));
+            TestDb.Reset();
+            await Sync(new NewSyncOrchestrator(_ => { }));
+
+            var contract = Assert.Single(Database.GetSalesContracts());
+            Assert.Equal((1500.75m, 100.25m), (contract.FinalPrice, contract.AmountPaid));
+            Assert.Equal(12.5m, Database.GetDiscountByCode("SAVE12")!.PercentageValue);
+
+            await Sync(new LegacySyncOrchestrator(_ => { }));
+            TestDb.Reset();
+            await Sync(new LegacySyncOrchestrator(_ => { }));
+
+            Assert.Equal(1500.75m, Assert.Single(Database.GetSalesContracts()).FinalPrice);
         }
 
         [Fact]

@@ -140,7 +140,7 @@ namespace IxlaVel.Desktop.Data.Sync
                 {
                     while (reader.Read())
                     {
-                        string? amount = reader.IsDBNull(5) ? null : reader.GetValue(5).ToString();
+                        string? amount = reader.IsDBNull(5) ? null : Convert.ToString(reader.GetValue(5), System.Globalization.CultureInfo.InvariantCulture);
                         string? lastModified = reader.IsDBNull(10) ? null : reader.GetString(10);
 
                         var dto = new PaymentSyncDto
@@ -204,7 +204,7 @@ namespace IxlaVel.Desktop.Data.Sync
                 VALUES
                 (@Id, @Uuid, @ContractId, @InvoiceNumber,
                  @PaymentDate, @Amount, @Method, @Reference, @Notes,
-                 @IsDeleted, @LastModified, @CreatedAt)
+                 @IsDeleted, @LastModified, COALESCE(@CreatedAt, CURRENT_TIMESTAMP))
                 ON CONFLICT(Id) DO UPDATE SET
                     Uuid         = excluded.Uuid,
                     ContractId   = excluded.ContractId,
@@ -216,7 +216,7 @@ namespace IxlaVel.Desktop.Data.Sync
                     Notes        = excluded.Notes,
                     IsDeleted    = excluded.IsDeleted,
                     LastModified = excluded.LastModified,
-                    CreatedAt    = excluded.CreatedAt;
+                    CreatedAt    = COALESCE(@CreatedAt, CreatedAt);
             ", conn, tx);
 
                 foreach (var p in payments)

@@ -240,7 +240,7 @@ namespace IxlaVel.Desktop.Data
          @Nationality, @StateOfOrigin, @Lga,
          @Address, @Phone, @AltPhone, @Email,
          @NokName, @NokRelationship, @NokPhone, @NokAddress,
-         @CreatedAt, @LastModified)
+         COALESCE(@CreatedAt, CURRENT_TIMESTAMP), @LastModified)
         ON CONFLICT(Id) DO UPDATE SET
             ClientId            = excluded.ClientId,
             Surname             = excluded.Surname,
@@ -261,7 +261,7 @@ namespace IxlaVel.Desktop.Data
             NokRelationship     = excluded.NokRelationship,
             NokPhone            = excluded.NokPhone,
             NokAddress          = excluded.NokAddress,
-            CreatedAt           = excluded.CreatedAt,
+            CreatedAt           = COALESCE(@CreatedAt, CreatedAt),
             ClientsLastModified = excluded.ClientsLastModified;
     ", conn);
 
@@ -567,7 +567,7 @@ namespace IxlaVel.Desktop.Data
         (@Id, @ClientId, @PlotId,
          @OriginalPrice, @DiscountCode, @DiscountType, @DiscountValue,
          @DiscountAmount, @FinalPrice, @PlanType, @PlanMonths,
-         @MonthlyAmount, @Status, @CreatedAt, @ContractId,
+         @MonthlyAmount, @Status, COALESCE(@CreatedAt, CURRENT_TIMESTAMP), @ContractId,
          @LastModified)
         ON CONFLICT(Id) DO UPDATE SET
             ClientId                  = excluded.ClientId,
@@ -582,7 +582,7 @@ namespace IxlaVel.Desktop.Data
             PlanMonths                = excluded.PlanMonths,
             MonthlyAmount             = excluded.MonthlyAmount,
             Status                    = excluded.Status,
-            CreatedAt                 = excluded.CreatedAt,
+            CreatedAt                 = COALESCE(@CreatedAt, CreatedAt),
             ContractId                = excluded.ContractId,
             ClientContractsLastModified = excluded.ClientContractsLastModified;
     ", conn);
@@ -1206,11 +1206,11 @@ namespace IxlaVel.Desktop.Data
 
             while (reader.Read())
             {
-                string? originalPrice = reader.IsDBNull(3) ? null : reader.GetValue(3).ToString();
-                string? discountValue = reader.IsDBNull(6) ? null : reader.GetValue(6).ToString();
-                string? discountAmount = reader.IsDBNull(7) ? null : reader.GetValue(7).ToString();
-                string? finalPrice = reader.IsDBNull(8) ? null : reader.GetValue(8).ToString();
-                string? monthlyAmount = reader.IsDBNull(11) ? null : reader.GetValue(11).ToString();
+                string? originalPrice = reader.IsDBNull(3) ? null : Convert.ToString(reader.GetValue(3), CultureInfo.InvariantCulture);
+                string? discountValue = reader.IsDBNull(6) ? null : Convert.ToString(reader.GetValue(6), CultureInfo.InvariantCulture);
+                string? discountAmount = reader.IsDBNull(7) ? null : Convert.ToString(reader.GetValue(7), CultureInfo.InvariantCulture);
+                string? finalPrice = reader.IsDBNull(8) ? null : Convert.ToString(reader.GetValue(8), CultureInfo.InvariantCulture);
+                string? monthlyAmount = reader.IsDBNull(11) ? null : Convert.ToString(reader.GetValue(11), CultureInfo.InvariantCulture);
                 string? lastModified = reader.IsDBNull(15) ? null : reader.GetString(15);
 
                 list.Add(new ContractSyncDto
@@ -1347,6 +1347,7 @@ namespace IxlaVel.Desktop.Data
         SELECT IFNULL(SUM(p2.Amount), 0)
         FROM ClientPayments p2
         WHERE p2.ContractId = @ContractId
+          AND p2.IsDeleted = 0
           AND (
                 p2.PaymentDate < @PaymentDate
                 OR (p2.PaymentDate = @PaymentDate AND p2.Id < @PaymentId)
@@ -1409,7 +1410,7 @@ namespace IxlaVel.Desktop.Data
             const string sql = @"
         SELECT 
             IFNULL((SELECT SUM(FinalPrice) FROM ClientContracts), 0) -
-            IFNULL((SELECT SUM(Amount) FROM ClientPayments), 0);
+            IFNULL((SELECT SUM(Amount) FROM ClientPayments WHERE IsDeleted = 0), 0);
     ";
 
             using var cmd = new SQLiteCommand(sql, conn);
@@ -1469,7 +1470,7 @@ namespace IxlaVel.Desktop.Data
         IFNULL((
             SELECT SUM(pay.Amount)
             FROM ClientPayments pay
-            WHERE pay.ContractId = c.Id
+            WHERE pay.ContractId = c.Id AND pay.IsDeleted = 0
         ), 0) AS AmountPaid,
         c.Status,
         c.CreatedAt,
@@ -1553,7 +1554,7 @@ namespace IxlaVel.Desktop.Data
             IFNULL((
                 SELECT SUM(pay.Amount)
                 FROM ClientPayments pay
-                WHERE pay.ContractId = c.Id
+                WHERE pay.ContractId = c.Id AND pay.IsDeleted = 0
             ), 0) AS AmountPaid
         FROM Plots p
         JOIN Areas a       ON p.AreaId = a.Id
@@ -1859,7 +1860,8 @@ namespace IxlaVel.Desktop.Data
             Username      = @Username,
             Email         = @Email,
             Role          = @Role,
-            AllowWebAccess = @AllowWebAccess
+            AllowWebAccess = @AllowWebAccess,
+            UsersLastModified = @LastModified
         WHERE Id = @Id;
     ";
 
@@ -1869,6 +1871,7 @@ namespace IxlaVel.Desktop.Data
             cmd.Parameters.AddWithValue("@Email", user.Email);
             cmd.Parameters.AddWithValue("@Role", user.Role);
             cmd.Parameters.AddWithValue("@AllowWebAccess", user.AllowWebAccess ? 1 : 0);
+            cmd.Parameters.AddWithValue("@LastModified", NowIsoUtc());
             cmd.Parameters.AddWithValue("@Id", user.Id);
 
             cmd.ExecuteNonQuery();
@@ -1882,12 +1885,14 @@ namespace IxlaVel.Desktop.Data
 
             const string sql = @"
         UPDATE Users
-        SET PasswordHash = @PasswordHash
+        SET PasswordHash = @PasswordHash,
+            UsersLastModified = @LastModified
         WHERE Id = @Id;
     ";
 
             using var cmd = new SQLiteCommand(sql, conn);
             cmd.Parameters.AddWithValue("@PasswordHash", newPasswordHash);
+            cmd.Parameters.AddWithValue("@LastModified", NowIsoUtc());
             cmd.Parameters.AddWithValue("@Id", userId);
 
             cmd.ExecuteNonQuery();
@@ -1973,8 +1978,8 @@ namespace IxlaVel.Desktop.Data
             }
             else
             {
-                // OLD USERS → plaintext comparison
-                passwordOk = string.Equals(
+                // OLD USERS → plaintext comparison (an empty stored password matches nothing)
+                passwordOk = !string.IsNullOrWhiteSpace(dbHash) && string.Equals(
                     dbHash?.Trim() ?? "",
                     password?.Trim() ?? "",
                     StringComparison.Ordinal
@@ -2169,7 +2174,7 @@ ORDER BY CreatedAt DESC";
            pay.InvoiceNumber
     FROM ClientPayments pay
     JOIN ClientContracts c ON pay.ContractId = c.Id
-    WHERE c.ClientId = @ClientId
+    WHERE c.ClientId = @ClientId AND pay.IsDeleted = 0
     ORDER BY pay.PaymentDate DESC;
 ";
 
@@ -2232,7 +2237,7 @@ ORDER BY CreatedAt DESC";
         SELECT IFNULL(SUM(pay.Amount), 0)
         FROM ClientPayments pay
         JOIN ClientContracts c ON pay.ContractId = c.Id
-        WHERE c.ClientId = @ClientId;
+        WHERE c.ClientId = @ClientId AND pay.IsDeleted = 0;
     ";
 
             using (var cmd = new SQLiteCommand(sqlPayments, conn))
@@ -2432,7 +2437,8 @@ ORDER BY CreatedAt DESC";
                     StartDate = @StartDate,
                     EndDate = @EndDate,
                     MaxUses = @MaxUses,
-                    IsActive = @IsActive
+                    IsActive = @IsActive,
+                    DiscountsLastModified = @LastModified
                 WHERE Id = @Id;
             ";
 
@@ -2446,6 +2452,7 @@ ORDER BY CreatedAt DESC";
             cmd.Parameters.AddWithValue("@EndDate", d.EndDate?.ToString("yyyy-MM-dd") ?? (object)DBNull.Value);
             cmd.Parameters.AddWithValue("@MaxUses", (object?)d.MaxUses ?? DBNull.Value);
             cmd.Parameters.AddWithValue("@IsActive", d.IsActive ? 1 : 0);
+            cmd.Parameters.AddWithValue("@LastModified", NowIsoUtc());
             cmd.Parameters.AddWithValue("@Id", d.Id);
 
             cmd.ExecuteNonQuery();
@@ -2561,6 +2568,7 @@ ORDER BY CreatedAt DESC";
         JOIN Clients cli       ON c.ClientId     = cli.Id
         JOIN Plots p           ON c.PlotId       = p.Id
         JOIN Areas a           ON p.AreaId       = a.Id
+        WHERE pay.IsDeleted = 0
         ORDER BY pay.PaymentDate DESC;
     ";
 
@@ -2612,7 +2620,7 @@ ORDER BY CreatedAt DESC";
             using var conn = new SQLiteConnection(ConnectionString);
             conn.Open();
             using var cmd = new SQLiteCommand(
-                "SELECT IFNULL(SUM(Amount), 0) FROM ClientPayments;", conn);
+                "SELECT IFNULL(SUM(Amount), 0) FROM ClientPayments WHERE IsDeleted = 0;", conn);
             var result = cmd.ExecuteScalar();
 
             return (result == null || result == DBNull.Value)

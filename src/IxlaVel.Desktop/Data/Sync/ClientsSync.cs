@@ -195,7 +195,7 @@ namespace IxlaVel.Desktop.Data.Sync
                  @FullName, @Gender, @DateOfBirth, @MaritalStatus, @Nationality,
                  @StateOfOrigin, @Lga, @Address, @Phone, @AltPhone, @Email,
                  @NokName, @NokRelationship, @NokPhone, @NokAddress,
-                 @CreatedAt, @LastModified)
+                 COALESCE(@CreatedAt, CURRENT_TIMESTAMP), @LastModified)
                 ON CONFLICT(Id) DO UPDATE SET
                     ClientId            = excluded.ClientId,
                     Surname             = excluded.Surname,
@@ -216,7 +216,7 @@ namespace IxlaVel.Desktop.Data.Sync
                     NokRelationship     = excluded.NokRelationship,
                     NokPhone            = excluded.NokPhone,
                     NokAddress          = excluded.NokAddress,
-                    CreatedAt           = excluded.CreatedAt,
+                    CreatedAt           = COALESCE(@CreatedAt, CreatedAt),
                     ClientsLastModified = excluded.ClientsLastModified;
             ", conn, tx);
 

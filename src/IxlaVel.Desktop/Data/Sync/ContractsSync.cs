@@ -149,11 +149,11 @@ namespace IxlaVel.Desktop.Data.Sync
             using var r = cmd.ExecuteReader();
             while (r.Read())
             {
-                var origObj = r.IsDBNull(3) ? null : r.GetValue(3).ToString();
-                var dVal    = r.IsDBNull(6) ? null : r.GetValue(6).ToString();
-                var dAmt    = r.IsDBNull(7) ? null : r.GetValue(7).ToString();
-                var fin     = r.IsDBNull(8) ? null : r.GetValue(8).ToString();
-                var monAmt  = r.IsDBNull(11) ? null : r.GetValue(11).ToString();
+                var origObj = r.IsDBNull(3) ? null : Convert.ToString(r.GetValue(3), System.Globalization.CultureInfo.InvariantCulture);
+                var dVal    = r.IsDBNull(6) ? null : Convert.ToString(r.GetValue(6), System.Globalization.CultureInfo.InvariantCulture);
+                var dAmt    = r.IsDBNull(7) ? null : Convert.ToString(r.GetValue(7), System.Globalization.CultureInfo.InvariantCulture);
+                var fin     = r.IsDBNull(8) ? null : Convert.ToString(r.GetValue(8), System.Globalization.CultureInfo.InvariantCulture);
+                var monAmt  = r.IsDBNull(11) ? null : Convert.ToString(r.GetValue(11), System.Globalization.CultureInfo.InvariantCulture);
                 var lastMod = r.IsDBNull(15) ? null : r.GetString(15);
 
                 list.Add(new ContractSyncDto
@@ -226,7 +226,7 @@ namespace IxlaVel.Desktop.Data.Sync
                 (@Id, @ClientId, @PlotId,
                  @OriginalPrice, @DiscountCode, @DiscountType, @DiscountValue, @DiscountAmount,
                  @FinalPrice, @PlanType, @PlanMonths, @MonthlyAmount,
-                 @Status, @CreatedAt, @ContractId, @LastModified)
+                 @Status, COALESCE(@CreatedAt, CURRENT_TIMESTAMP), @ContractId, @LastModified)
                 ON CONFLICT(Id) DO UPDATE SET
                     ClientId                 = excluded.ClientId,
                     PlotId                   = excluded.PlotId,
@@ -240,7 +240,7 @@ namespace IxlaVel.Desktop.Data.Sync
                     PlanMonths               = excluded.PlanMonths,
                     MonthlyAmount            = excluded.MonthlyAmount,
                     Status                   = excluded.Status,
-                    CreatedAt                = excluded.CreatedAt,
+                    CreatedAt                = COALESCE(@CreatedAt, CreatedAt),
                     ContractId               = excluded.ContractId,
                     ClientContractsLastModified = excluded.ClientContractsLastModified;
             ", conn, tx);
