@@ -77,7 +77,7 @@ namespace IxlaVel.Desktop.Pages
             if (TxtTotalReceived == null || TxtTotalExpected == null || TxtTotalOutstanding == null)
                 return;
 
-            if (_allPayments == null || _allPayments.Count == 0)
+            if (_allPayments == null)
             {
                 TxtTotalReceived.Text = "₦0.00";
                 TxtTotalExpected.Text = "₦0.00";
@@ -99,7 +99,7 @@ namespace IxlaVel.Desktop.Pages
 
             // Database totals (not affected by date filters)
             decimal totalExpected = Database.GetTotalContractsFinalPrice(); // Sum of FinalPrice from contracts
-            decimal totalPaidAll = Database.GetTotalPaymentsAmount(); // Sum of ALL payment amounts
+            decimal totalPaidAll = Database.GetTotalPaymentsAmount(); // Sum of ALL payment amounts, deleted ones aside
             decimal totalOutstanding = Math.Max(0, totalExpected - totalPaidAll); // Can't be negative
 
             TxtTotalReceived.Text = $"₦{totalReceived:N2}";

@@ -13,6 +13,7 @@ namespace IxlaVel.Desktop.Windows
         private decimal _basePlotPrice;
         private decimal _discountAmount;
         private decimal _finalPrice;
+        private DiscountDto? _appliedDiscount;
 
         public AddClientWindow()
         {
@@ -76,6 +77,7 @@ namespace IxlaVel.Desktop.Windows
 
             TxtPrice.Text = _basePlotPrice.ToString("N2");
             _discountAmount = 0;
+            _appliedDiscount = null;
             TxtDiscountCode.Text = "";
             TxtDiscountInfo.Text = "";
             UpdatePriceFields();
@@ -101,6 +103,7 @@ namespace IxlaVel.Desktop.Windows
 
             // Check if discount code exists, is active, and valid
             var discount = Database.GetDiscountByCode(code);
+            _appliedDiscount = null;
 
             // Check if discount code exists
             if (discount == null)
@@ -157,6 +160,7 @@ namespace IxlaVel.Desktop.Windows
             {
                 // Apply percentage discount
                 _discountAmount = Math.Round(_basePlotPrice * (discount.PercentageValue.Value / 100m), 2);
+                _appliedDiscount = discount;
                 TxtDiscountInfo.Text = $"✓ Discount {discount.PercentageValue.Value}% applied successfully!";
                 TxtDiscountInfo.Foreground = new System.Windows.Media.SolidColorBrush(
                     System.Windows.Media.Color.FromRgb(22, 163, 74));
@@ -165,6 +169,7 @@ namespace IxlaVel.Desktop.Windows
             {
                 // Apply fixed amount discount
                 _discountAmount = discount.AmountValue.Value;
+                _appliedDiscount = discount;
                 TxtDiscountInfo.Text = $"✓ Discount ₦{discount.AmountValue.Value:N2} applied successfully!";
                 TxtDiscountInfo.Foreground = new System.Windows.Media.SolidColorBrush(
                     System.Windows.Media.Color.FromRgb(22, 163, 74));
@@ -288,6 +293,11 @@ namespace IxlaVel.Desktop.Windows
                 MessageBox.Show("Please select a plot.", "Validation", MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;
             }
+            if ((CmbPaymentMode.SelectedItem as ComboBoxItem)?.Tag?.ToString() == "INSTALLMENT" && CmbInstallmentMonths.SelectedItem == null)
+            {
+                MessageBox.Show("Please select the number of installment months.", "Validation", MessageBoxButton.OK, MessageBoxImage.Warning);
+                return;
+            }
 
             // Collect client data...
             string surname = TxtSurname.Text.Trim();
@@ -358,11 +368,12 @@ namespace IxlaVel.Desktop.Windows
             decimal monthlyAmount = 0;
             decimal.TryParse(TxtMonthlyAmount.Text, out monthlyAmount);
 
-            string? discountCode = string.IsNullOrWhiteSpace(TxtDiscountCode.Text) ? null : TxtDiscountCode.Text.Trim().ToUpper();
+            // The discount that was applied to the price, not whatever the code box holds now
+            string? discountCode = _appliedDiscount?.Code;
             string? discountType = null;
             decimal? discountValue = null;
 
-            var discount = string.IsNullOrEmpty(discountCode) ? null : Database.GetDiscountByCode(discountCode);
+            var discount = _appliedDiscount;
             if (discount != null)
             {
                 discountType = discount.Type;
@@ -419,7 +430,8 @@ namespace IxlaVel.Desktop.Windows
                 MessageBox.Show($"Contract saved, but failed to update plot: {ex.Message}", "Warning", MessageBoxButton.OK, MessageBoxImage.Warning);
             }
 
-            // Send email notification
+            // Send email notification (Save stays off while it is sent)
+            if (sender is Button saveButton) saveButton.IsEnabled = false;
             try
             {
                 // Get plot and area names

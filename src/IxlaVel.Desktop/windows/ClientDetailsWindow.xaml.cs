@@ -53,7 +53,7 @@ namespace IxlaVel.Desktop.Windows
                         "Error",
                         MessageBoxButton.OK,
                         MessageBoxImage.Error);
-                    Close();
+                    Dispatcher.BeginInvoke(new Action(Close)); // once shown: closing before ShowDialog makes it throw
                     return;
                 }
 
@@ -104,7 +104,7 @@ namespace IxlaVel.Desktop.Windows
                     "Error",
                     MessageBoxButton.OK,
                     MessageBoxImage.Error);
-                Close();
+                Dispatcher.BeginInvoke(new Action(Close));
                 return;
             }
 

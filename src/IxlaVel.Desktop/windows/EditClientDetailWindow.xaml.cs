@@ -26,8 +26,7 @@ namespace IxlaVel.Desktop.Windows
                     MessageBoxButton.OK,
                     MessageBoxImage.Warning);
 
-                DialogResult = false;
-                Close();
+                Loaded += (_, _) => { DialogResult = false; Close(); }; // once shown as a dialog: setting it sooner throws
                 return;
             }
 
@@ -52,8 +51,7 @@ namespace IxlaVel.Desktop.Windows
                         "Error",
                         MessageBoxButton.OK,
                         MessageBoxImage.Error);
-                    DialogResult = false;
-                    Close();
+                    Loaded += (_, _) => { DialogResult = false; Close(); };
                     return;
                 }
 
@@ -85,8 +83,7 @@ namespace IxlaVel.Desktop.Windows
                     "Error",
                     MessageBoxButton.OK,
                     MessageBoxImage.Error);
-                DialogResult = false;
-                Close();
+                Loaded += (_, _) => { DialogResult = false; Close(); };
             }
         }
 

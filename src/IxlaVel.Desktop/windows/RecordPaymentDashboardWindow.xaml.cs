@@ -146,7 +146,7 @@ namespace IxlaVel.Desktop.Windows
                 using var sumCmd = new SQLiteCommand(@"
             SELECT IFNULL(SUM(Amount), 0)
             FROM ClientPayments
-            WHERE ContractId = @ContractId;", conn);
+            WHERE ContractId = @ContractId AND IsDeleted = 0;", conn);
                 sumCmd.Parameters.AddWithValue("@ContractId", _contractId.Value);
                 var sumObj = sumCmd.ExecuteScalar();
                 _totalPaid = sumObj == null ? 0m : Convert.ToDecimal(sumObj, System.Globalization.CultureInfo.InvariantCulture);
@@ -240,15 +240,19 @@ namespace IxlaVel.Desktop.Windows
 
                 if (decimal.TryParse(input, out decimal numericValue))
                 {
-                    // Save cursor position
-                    var caretIndex = TxtAmount.CaretIndex;
+                    // Save how many characters, commas aside, stand after the cursor
+                    var fromEnd = TxtAmount.Text.Substring(TxtAmount.CaretIndex).Replace(",", "").Length;
 
-                    // Format with thousand separators
-                    var formatted = numericValue.ToString("N2");
+                    // Format the whole part with thousand separators, keeping the decimals as typed
+                    var dot = input.IndexOf('.');
+                    var formatted = decimal.Truncate(numericValue).ToString("N0") + (dot >= 0 ? input.Substring(dot) : "");
                     TxtAmount.Text = formatted;
 
-                    // Restore cursor position
-                    TxtAmount.CaretIndex = Math.Min(caretIndex, TxtAmount.Text.Length);
+                    // Restore cursor position before the same characters
+                    var caretIndex = formatted.Length;
+                    for (var left = fromEnd; left > 0 && caretIndex > 0; caretIndex--)
+                        if (formatted[caretIndex - 1] != ',') left--;
+                    TxtAmount.CaretIndex = caretIndex;
 
                     // Convert to words
                     TxtAmountInWords.Text = ConvertToWords(numericValue);
@@ -329,6 +333,12 @@ namespace IxlaVel.Desktop.Windows
 
         private async void BtnSave_Click(object sender, RoutedEventArgs e)
         {
+            if (_contractId == null)
+            {
+                MessageBox.Show("Load a contract first.", "Validation", MessageBoxButton.OK, MessageBoxImage.Warning);
+                return;
+            }
+
             if (DpPaymentDate.SelectedDate == null)
             {
                 MessageBox.Show("Select payment date.", "Validation", MessageBoxButton.OK, MessageBoxImage.Warning);
@@ -430,9 +440,11 @@ namespace IxlaVel.Desktop.Windows
                         // Mark contract as Completed
                         using var updateContractCmd = new SQLiteCommand(@"
                     UPDATE ClientContracts
-                    SET Status = 'Completed'
+                    SET Status = 'Completed',
+                        ClientContractsLastModified = @LastModified
                     WHERE Id = @ContractId;", conn, txn);
                         updateContractCmd.Parameters.AddWithValue("@ContractId", _contractId);
+                        updateContractCmd.Parameters.AddWithValue("@LastModified", DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ"));
                         updateContractCmd.ExecuteNonQuery();
 
                         txn.Commit();
@@ -462,7 +474,8 @@ namespace IxlaVel.Desktop.Windows
                             MessageBoxImage.Information);
                     }
 
-                    // ---------- SEND EMAILS ----------
+                    // ---------- SEND EMAILS ---------- (Save stays off while they are sent)
+                    if (sender is Button saveButton) saveButton.IsEnabled = false;
                     try
                     {
                         // Prepare data

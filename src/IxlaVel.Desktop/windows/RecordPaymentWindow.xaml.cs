@@ -103,7 +103,7 @@ namespace IxlaVel.Desktop.Windows
                 using var paidCmd = new SQLiteCommand(@"
             SELECT IFNULL(SUM(Amount), 0)
             FROM ClientPayments
-            WHERE ContractId = @ContractId;", conn);
+            WHERE ContractId = @ContractId AND IsDeleted = 0;", conn);
 
                 paidCmd.Parameters.AddWithValue("@ContractId", _contractId);
 
@@ -164,15 +164,19 @@ namespace IxlaVel.Desktop.Windows
 
                 if (decimal.TryParse(text, out decimal amount))
                 {
-                    // Store cursor position
-                    int cursorPos = TxtAmount.CaretIndex;
+                    // Store how many characters, commas aside, stand after the cursor
+                    int fromEnd = TxtAmount.Text.Substring(TxtAmount.CaretIndex).Replace(",", "").Length;
 
-                    // Format with commas
-                    string formatted = amount.ToString("N2");
+                    // Format the whole part with commas, keeping the decimals as typed
+                    int dot = text.IndexOf('.');
+                    string formatted = decimal.Truncate(amount).ToString("N0") + (dot >= 0 ? text.Substring(dot) : "");
                     TxtAmount.Text = formatted;
 
-                    // Restore cursor position
-                    TxtAmount.CaretIndex = Math.Min(cursorPos, TxtAmount.Text.Length);
+                    // Restore cursor position before the same characters
+                    int cursorPos = formatted.Length;
+                    for (int left = fromEnd; left > 0 && cursorPos > 0; cursorPos--)
+                        if (formatted[cursorPos - 1] != ',') left--;
+                    TxtAmount.CaretIndex = cursorPos;
 
                     // Show amount in words
                     TxtAmountInWords.Text = ConvertToWords(amount);
@@ -373,10 +377,12 @@ namespace IxlaVel.Desktop.Windows
                         // Auto-complete contract
                         using var updateContractCmd = new SQLiteCommand(@"
                     UPDATE ClientContracts
-                    SET Status = 'Completed'
+                    SET Status = 'Completed',
+                        ClientContractsLastModified = @LastModified
                     WHERE Id = @ContractId;", conn, tran);
 
                         updateContractCmd.Parameters.AddWithValue("@ContractId", _contractId);
+                        updateContractCmd.Parameters.AddWithValue("@LastModified", DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ"));
                         updateContractCmd.ExecuteNonQuery();
 
                         tran.Commit();
@@ -408,7 +414,8 @@ namespace IxlaVel.Desktop.Windows
                             MessageBoxImage.Information);
                     }
 
-                    // 6) Send receipt email AFTER commit
+                    // 6) Send receipt email AFTER commit (Save stays off while it is sent)
+                    if (sender is Button saveButton) saveButton.IsEnabled = false;
                     try
                     {
                         var emailData = new

@@ -139,7 +139,7 @@ namespace IxlaVel.Desktop
                         buyerName = p.BuyerName;
                     }
 
-                    // ── TotalPaid: sum ALL payments linked to this contract ──
+                    // ── TotalPaid: sum ALL payments linked to this contract, deleted ones aside ──
                     if (contractId.HasValue)
                     {
                         using (var cmd = conn.CreateCommand())
@@ -147,7 +147,7 @@ namespace IxlaVel.Desktop
                             cmd.CommandText = @"
             SELECT IFNULL(SUM(Amount), 0)
             FROM ClientPayments
-            WHERE ContractId = @ContractId;";
+            WHERE ContractId = @ContractId AND IsDeleted = 0;";
                             cmd.Parameters.AddWithValue("@ContractId", contractId.Value);
 
                             object result = cmd.ExecuteScalar();
