@@ -88,7 +88,7 @@ namespace IxlaVel.Desktop.Data
         Status    TEXT NOT NULL DEFAULT 'Available',
         BuyerName TEXT,
         Notes     TEXT,
-        ClientId  INTEGER,                    -- NEW
+        ClientId  INTEGER,
         PlotsLastModified TEXT,
         FOREIGN KEY (AreaId)   REFERENCES Areas(Id),
         FOREIGN KEY (ClientId) REFERENCES Clients(Id)
@@ -1161,11 +1161,10 @@ namespace IxlaVel.Desktop.Data
                     }
                 }
 
-                var status = PlotStatus.Available;
                 if (!Enum.IsDefined(typeof(PlotStatus), raw))
                     raw = (int)PlotStatus.Available;
 
-                status = (PlotStatus)raw;
+                var status = (PlotStatus)raw;
 
                 list.Add(new PlotDto
                 {

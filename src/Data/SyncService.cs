@@ -39,11 +39,8 @@ namespace IxlaVel.Desktop.Data
             IProgress<int> progress = null,
             Action<string> statusCallback = null)
         {
-            int p = 0;
-
             void Report(int value)
             {
-                p = value;
                 progress?.Report(value);
             }
 

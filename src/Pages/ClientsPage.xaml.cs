@@ -27,7 +27,7 @@ namespace IxlaVel.Desktop.Pages
     {
         private ClientSummaryDto? _selectedClient;
         private const int PageSize = 5;
-        private readonly IxlaVel.Desktop.Data.UserDto _currentUser;
+        private readonly UserDto _currentUser;
 
         // Helper method to get base application directory
         private static string GetBaseDir() => AppDomain.CurrentDomain.BaseDirectory;
@@ -40,14 +40,14 @@ namespace IxlaVel.Desktop.Pages
         private List<ClientSummaryDto> _filteredClients = new List<ClientSummaryDto>();
         private int _clientPageIndex = 0;
 
-        public ClientsPage(IxlaVel.Desktop.Data.UserDto currentUser)
+        public ClientsPage(UserDto currentUser)
         {
             InitializeComponent();
             _currentUser = currentUser;
             LoadClients();
         }
 
-        public ClientsPage() : this(new IxlaVel.Desktop.Data.UserDto())
+        public ClientsPage() : this(new UserDto())
         {
         }
 

@@ -7,21 +7,21 @@ namespace IxlaVel.Desktop.Pages
     using System.Windows.Controls;
     using IxlaVel.Desktop.Data;
 
-    public partial class SalesAndAssignmentsPage : System.Windows.Controls.Page
+    public partial class SalesAndAssignmentsPage : Page
     {
-        private List<IxlaVel.Desktop.Data.SalesContractDto> _allContracts = new List<IxlaVel.Desktop.Data.SalesContractDto>();
+        private List<SalesContractDto> _allContracts = new List<SalesContractDto>();
 
         public SalesAndAssignmentsPage()
         {
-InitializeComponent();
-            this.Loaded += new System.Windows.RoutedEventHandler(this.SalesAndAssignmentsPage_Loaded);
+            InitializeComponent();
+            Loaded += SalesAndAssignmentsPage_Loaded;
         }
 
-        private void SalesAndAssignmentsPage_Loaded(object sender, System.Windows.RoutedEventArgs e)
+        private void SalesAndAssignmentsPage_Loaded(object sender, RoutedEventArgs e)
         {
-            this.Loaded -= new System.Windows.RoutedEventHandler(this.SalesAndAssignmentsPage_Loaded);
+            Loaded -= SalesAndAssignmentsPage_Loaded;
 
-            if (!(this.DpStart != null && this.DpEnd != null) || ContractsGrid == null)
+            if (DpStart == null || DpEnd == null || ContractsGrid == null)
                 return;
 
             // Default: Today
@@ -33,7 +33,7 @@ InitializeComponent();
 
         private void LoadContracts()
         {
-            _allContracts = IxlaVel.Desktop.Data.Database.GetSalesContracts();
+            _allContracts = Database.GetSalesContracts();
             ApplyFiltersAndSearch();
             UpdateTotals();
         }
@@ -52,7 +52,7 @@ InitializeComponent();
                 return;
             }
 
-            IEnumerable<IxlaVel.Desktop.Data.SalesContractDto> query = _allContracts.AsEnumerable();
+            IEnumerable<SalesContractDto> query = _allContracts.AsEnumerable();
 
             // Date range
             DateTime? start = DpStart?.SelectedDate;
@@ -65,7 +65,7 @@ InitializeComponent();
                 query = query.Where(c => c.CreatedAt.Date <= end.Value.Date);
 
             // Status filter
-            if (CmbStatusFilter.SelectedItem is System.Windows.Controls.ComboBoxItem statusItem)
+            if (CmbStatusFilter.SelectedItem is ComboBoxItem statusItem)
             {
                 string? statusTag = statusItem.Tag?.ToString() ?? "ALL";
                 if (statusTag != "ALL")
@@ -76,7 +76,7 @@ InitializeComponent();
             }
 
             // Plan type filter
-            if (CmbPlanTypeFilter.SelectedItem is System.Windows.Controls.ComboBoxItem planItem)
+            if (CmbPlanTypeFilter.SelectedItem is ComboBoxItem planItem)
             {
                 string? planTag = planItem.Tag?.ToString() ?? "ALL";
                 if (planTag != "ALL")
@@ -120,7 +120,7 @@ InitializeComponent();
             DateTime? start = DpStart?.SelectedDate;
             DateTime? end = DpEnd?.SelectedDate;
 
-            IEnumerable<IxlaVel.Desktop.Data.SalesContractDto> query = _allContracts.AsEnumerable();
+            IEnumerable<SalesContractDto> query = _allContracts.AsEnumerable();
 
             if (start.HasValue)
                 query = query.Where(c => c.CreatedAt.Date >= start.Value.Date);
@@ -145,9 +145,9 @@ InitializeComponent();
 
         private void CmbQuickRange_SelectionChanged(
             object sender,
-            System.Windows.Controls.SelectionChangedEventArgs e)
+            SelectionChangedEventArgs e)
         {
-            if (CmbQuickRange?.SelectedItem is System.Windows.Controls.ComboBoxItem item &&
+            if (CmbQuickRange?.SelectedItem is ComboBoxItem item &&
                 item.Tag is string tag)
             {
                 SetQuickRange(tag);
@@ -224,7 +224,7 @@ InitializeComponent();
 
         private void DatePicker_Changed(
             object sender,
-            System.Windows.Controls.SelectionChangedEventArgs e)
+            SelectionChangedEventArgs e)
         {
             ApplyFiltersAndSearch();
             UpdateTotals();
@@ -232,7 +232,7 @@ InitializeComponent();
 
         private void Filter_Changed(
             object sender,
-            System.Windows.Controls.SelectionChangedEventArgs e)
+            SelectionChangedEventArgs e)
         {
             ApplyFiltersAndSearch();
             UpdateTotals();
@@ -240,7 +240,7 @@ InitializeComponent();
 
         private void TxtSearch_TextChanged(
             object sender,
-            System.Windows.Controls.TextChangedEventArgs e)
+            TextChangedEventArgs e)
         {
             ApplyFiltersAndSearch();
             UpdateTotals();
@@ -248,7 +248,7 @@ InitializeComponent();
 
         private void BtnRefresh_Click(
             object sender,
-            System.Windows.RoutedEventArgs e)
+            RoutedEventArgs e)
         {
             LoadContracts();
         }

@@ -137,7 +137,7 @@ namespace IxlaVel.Desktop.Pages
             if (result != MessageBoxResult.Yes)
                 return;
 
-            // Use your existing method: AllowWebAccess = false
+            // Deactivating turns AllowWebAccess off
             Database.SetUserAllowWebAccess(row.Id, false);
 
             row.Status = "Inactive";

@@ -453,7 +453,7 @@ namespace IxlaVel.Desktop.Windows
                         var content = new StringContent(jsonData, Encoding.UTF8, "application/json");
 
                         string endpoint = IxlaVel.Desktop.Data.Database.PortalBaseUrl + "/api/send_payment_recorded_emails.php";
-                        var response = await client.PostAsync(endpoint, content);
+                        await client.PostAsync(endpoint, content);
                     }
                     catch
                     {

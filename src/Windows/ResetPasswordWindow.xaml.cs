@@ -1,6 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
-using IxlaVel.Desktop.Data; // reuse your core models and Database
+using IxlaVel.Desktop.Data;
 
 namespace IxlaVel.Desktop.Windows
 {
@@ -33,15 +33,13 @@ namespace IxlaVel.Desktop.Windows
                 return;
             }
 
-            string plainPassword = newPassword;
-
             try
             {
-                Database.UpdateUserPassword(_user.Id, plainPassword);
+                Database.UpdateUserPassword(_user.Id, newPassword);
                 PasswordChanged = true;
 
                 MessageBox.Show(
-                    $"Password updated successfully.",
+                    "Password updated successfully.",
                     "Success",
                     MessageBoxButton.OK,
                     MessageBoxImage.Information);

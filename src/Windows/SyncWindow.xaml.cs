@@ -1,6 +1,6 @@
 using System;
 using System.Windows;
-using IxlaVel.Desktop.Data.Sync;   // <- uses ISyncOrchestrator + NewSyncOrchestrator
+using IxlaVel.Desktop.Data.Sync;
 
 namespace IxlaVel.Desktop.Windows
 {

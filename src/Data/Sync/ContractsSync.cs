@@ -149,7 +149,7 @@ namespace IxlaVel.Desktop.Data.Sync
             using var r = cmd.ExecuteReader();
             while (r.Read())
             {
-                var origObj = r.IsDBNull(3) ? null : Convert.ToString(r.GetValue(3), System.Globalization.CultureInfo.InvariantCulture);
+                var origPrice = r.IsDBNull(3) ? null : Convert.ToString(r.GetValue(3), System.Globalization.CultureInfo.InvariantCulture);
                 var dVal    = r.IsDBNull(6) ? null : Convert.ToString(r.GetValue(6), System.Globalization.CultureInfo.InvariantCulture);
                 var dAmt    = r.IsDBNull(7) ? null : Convert.ToString(r.GetValue(7), System.Globalization.CultureInfo.InvariantCulture);
                 var fin     = r.IsDBNull(8) ? null : Convert.ToString(r.GetValue(8), System.Globalization.CultureInfo.InvariantCulture);
@@ -161,7 +161,7 @@ namespace IxlaVel.Desktop.Data.Sync
                     Id              = r.GetInt32(0),
                     ClientId        = r.GetInt32(1),
                     PlotId          = r.GetInt32(2),
-                    OriginalPrice   = origObj,
+                    OriginalPrice   = origPrice,
                     DiscountCode    = r.IsDBNull(4) ? null : r.GetString(4),
                     DiscountType    = r.IsDBNull(5) ? null : r.GetString(5),
                     DiscountValue   = dVal,

@@ -191,7 +191,7 @@ namespace IxlaVel.Desktop.Data.Sync
 
             foreach (var plot in plots)
             {
-                var serverMod = string.IsNullOrWhiteSpace(plot.LastModified) ? NowIsoUtc() : (plot.LastModified ?? NowIsoUtc());
+                var serverMod = string.IsNullOrWhiteSpace(plot.LastModified) ? NowIsoUtc() : plot.LastModified;
 
                 string? existingMod = null;
                 int? existingClientId = null;
@@ -234,9 +234,9 @@ namespace IxlaVel.Desktop.Data.Sync
                     else
                     {
                         var s = plot.Status.Trim();
-                        if (s.Equals("Sold", StringComparison.OrdinalIgnoreCase)) statusInt = 1;
-                        else if (s.Equals("Pending", StringComparison.OrdinalIgnoreCase)) statusInt = 2;
-                        else statusInt = 0;
+                        if (s.Equals("Sold", StringComparison.OrdinalIgnoreCase)) statusInt = (int)Database.PlotStatus.Sold;
+                        else if (s.Equals("Pending", StringComparison.OrdinalIgnoreCase)) statusInt = (int)Database.PlotStatus.Pending;
+                        else statusInt = (int)Database.PlotStatus.Available;
                     }
                 }
 
