@@ -10,7 +10,7 @@ namespace IxlaVel.Desktop.Windows
         private readonly int _clientId;
         private readonly UserDto _currentUser;
 
-        // ✅ Staff + Admin may open this window
+        // Staff + Admin may open this window
         public ClientDetailsWindow(int clientId, UserDto currentUser)
         {
             InitializeComponent();
