@@ -30,7 +30,7 @@ namespace IxlaVel.Desktop.Data
         // HELPER TO GENERATE UTC TIMESTAMP
         private static string NowIsoUtc()
         {
-            return DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ");
+            return DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture);
         }
 
         // ALLOW WEB ACCESS SET
@@ -826,6 +826,7 @@ namespace IxlaVel.Desktop.Data
 		            : u.LastModified;
 
 	            string? localModified = null;
+	            bool foundById = false;
 
 	            // --- Try by Id first ----------------------------------
 	            selectByIdCmd.Parameters.Clear();
@@ -835,13 +836,14 @@ namespace IxlaVel.Desktop.Data
 	            {
 		            if (reader.Read())
 		            {
+			            foundById = true;
 			            localModified = reader.IsDBNull(0) ? null : reader.GetString(0);
 		            }
 	            }
 
 	            int existingRowId;
 
-	            if (localModified != null)
+	            if (foundById)
 	            {
 		            existingRowId = u.Id;
 	            }

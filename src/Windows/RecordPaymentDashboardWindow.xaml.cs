@@ -390,7 +390,7 @@ namespace IxlaVel.Desktop.Windows
                 {
                     // Sync fields
                     var uuid = Guid.NewGuid().ToString();
-                    var lastModified = DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss");
+                    var lastModified = DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture);
                     var createdAt = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
 
                     // 1. Insert the payment with all sync fields
@@ -444,7 +444,7 @@ namespace IxlaVel.Desktop.Windows
                         ClientContractsLastModified = @LastModified
                     WHERE Id = @ContractId;", conn, txn);
                         updateContractCmd.Parameters.AddWithValue("@ContractId", _contractId);
-                        updateContractCmd.Parameters.AddWithValue("@LastModified", DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ"));
+                        updateContractCmd.Parameters.AddWithValue("@LastModified", DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ", System.Globalization.CultureInfo.InvariantCulture));
                         updateContractCmd.ExecuteNonQuery();
 
                         txn.Commit();

@@ -320,7 +320,7 @@ namespace IxlaVel.Desktop.Windows
                 {
                     // Prepare sync fields
                     string uuid = Guid.NewGuid().ToString();
-                    string utcNow = DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss");
+                    string utcNow = DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture);
 
                     string now = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
 
@@ -382,7 +382,7 @@ namespace IxlaVel.Desktop.Windows
                     WHERE Id = @ContractId;", conn, tran);
 
                         updateContractCmd.Parameters.AddWithValue("@ContractId", _contractId);
-                        updateContractCmd.Parameters.AddWithValue("@LastModified", DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ"));
+                        updateContractCmd.Parameters.AddWithValue("@LastModified", DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ", System.Globalization.CultureInfo.InvariantCulture));
                         updateContractCmd.ExecuteNonQuery();
 
                         tran.Commit();

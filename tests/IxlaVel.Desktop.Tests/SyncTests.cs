@@ -178,6 +178,59 @@ namespace IxlaVel.Desktop.Tests
         }
 
         [Fact]
+        public async Task Sync_StampsGregorianTimesUnderAThaiCalendar_SoALaterPortalEditWins()
+        {
+            CultureInfo.CurrentCulture = new CultureInfo("th-TH");
+            var sale = TestDb.Sale();
+            var plot = $"\"Id\":9,\"AreaId\":{sale.AreaId},\"FullPrice\":\"500\",\"Status\":\"0\"";
+            var contract = $"\"Id\":9,\"ClientId\":{sale.ClientId},\"PlotId\":9,\"OriginalPrice\":\"500\",\"FinalPrice\":\"500\",\"PlanType\":\"Full\"";
+            var later = DateTime.UtcNow.AddMinutes(1).ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture);
+
+            // Another desk sends a plot and a contract without a date, then edits them and the area a minute later.
+            foreach (var rows in new[]
+            {
+                new[] { ("Plots", $"{{{plot},\"Code\":\"B9\"}}"), ("Contracts", $"{{{contract},\"Status\":\"Active\"}}") },
+                new[] { ("Plots", $"{{{plot},\"Code\":\"B9-edited\",\"LastModified\":\"{later}\"}}"), ("Contracts", $"{{{contract},\"Status\":\"Cancelled\",\"LastModified\":\"{later}\"}}"),
+                        ("Areas", $"{{\"Id\":{sale.AreaId},\"Name\":\"Portal edit\",\"LastModified\":\"{later}\"}}") }
+            })
+            {
+                using (var http = new HttpClient())
+                    foreach (var (entity, row) in rows)
+                        await http.PostAsync($"{_url}/api/sync{entity}.php?direction=push", new StringContent($"[{row}]", Encoding.UTF8, "application/json"));
+                await Sync(new NewSyncOrchestrator(_ => { }));
+            }
+
+            Assert.Equal("Portal edit", Database.GetAreas()[0].Name);
+            Assert.Equal("B9-edited", Database.GetPlotsByArea(sale.AreaId).Single(p => p.Id == 9).Code);
+            Assert.Equal("Cancelled", Database.GetSalesContracts().Single(c => c.ContractId == 9).Status);
+        }
+
+        [Fact]
+        public async Task Sync_UserRenamedOnThePortal_UpdatesTheLocalRowThatHasNoDate()
+        {
+            await Sync(new NewSyncOrchestrator(_ => { }));
+
+            foreach (var (orchestrator, name, stamp) in new (ISyncOrchestrator, string, string)[]
+            {
+                (new NewSyncOrchestrator(_ => { }), "director", "2026-06-01T00:00:00Z"),
+                (new LegacySyncOrchestrator(_ => { }), "manager", "2026-07-01T00:00:00Z")
+            })
+            {
+                TestDb.Scalar("UPDATE Users SET UsersLastModified = NULL;");
+                var admin = (await Portal("/api/syncUsers.php?direction=pull"))[0]!;
+                admin["Username"] = name;
+                admin["LastModified"] = stamp;
+                using (var http = new HttpClient())
+                    await http.PostAsync(_url + "/api/syncUsers.php?direction=push", new StringContent($"[{admin.ToJsonString()}]", Encoding.UTF8, "application/json"));
+
+                await Sync(orchestrator);
+
+                Assert.Equal(1, Assert.Single(Database.GetUsers()).Id);
+                Assert.NotNull(Database.GetUserForLogin(name, "admin123"));
+            }
+        }
+
+        [Fact]
         public async Task Sync_StopsAtTheFailingStep()
         {
             Environment.SetEnvironmentVariable("IXLAVEL_API_URL", _url + "/missing");

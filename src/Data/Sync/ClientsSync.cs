@@ -26,7 +26,7 @@ namespace IxlaVel.Desktop.Data.Sync
 
         private static string ApiUrl => Database.PortalBaseUrl + "/api/syncClients.php";
 
-        private string NowIsoUtc() => DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ");
+        private string NowIsoUtc() => DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ", System.Globalization.CultureInfo.InvariantCulture);
 
         // Main entry point: push local → server, pull server → local
         public async Task SyncAsync()

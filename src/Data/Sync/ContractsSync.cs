@@ -52,7 +52,7 @@ namespace IxlaVel.Desktop.Data.Sync
             _log($"[{DateTime.Now:HH:mm:ss}] {message}");
 
         private string NowIsoUtc() =>
-            DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ");
+            DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ", System.Globalization.CultureInfo.InvariantCulture);
 
         public async Task SyncAsync()
         {

@@ -25,7 +25,7 @@ namespace IxlaVel.Desktop.Data.Sync
         }
 
         private void Log(string message) => _log($"[{DateTime.Now:HH:mm:ss}] {message}");
-        private string NowIsoUtc() => DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ");
+        private string NowIsoUtc() => DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture);
 
         public async Task SyncAsync()
         {

@@ -41,7 +41,7 @@ namespace IxlaVel.Desktop.Data.Sync
 
         private void Log(string message) => _log($"[{DateTime.Now:HH:mm:ss}] {message}");
 
-        private string NowIsoUtc() => DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ");
+        private string NowIsoUtc() => DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ", System.Globalization.CultureInfo.InvariantCulture);
 
         public async Task SyncAsync()
         {
@@ -194,6 +194,7 @@ namespace IxlaVel.Desktop.Data.Sync
                 var serverLast = string.IsNullOrWhiteSpace(u.LastModified) ? NowIsoUtc() : u.LastModified!;
 
                 string? localLast = null;
+                bool foundById = false;
 
                 // 1) Try match by Id
                 checkByIdCmd.Parameters.Clear();
@@ -201,13 +202,16 @@ namespace IxlaVel.Desktop.Data.Sync
                 using (var r = checkByIdCmd.ExecuteReader())
                 {
                     if (r.Read())
+                    {
+                        foundById = true;
                         localLast = r.IsDBNull(0) ? null : r.GetString(0);
+                    }
                 }
 
                 int localId;
                 string? localLastModified = localLast;
 
-                if (localLast != null)
+                if (foundById)
                 {
                     // Local row exists by Id
                     localId = u.Id;
