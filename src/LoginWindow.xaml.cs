@@ -52,6 +52,7 @@ namespace IxlaVel.Desktop
     syncWindow.Owner = this;
     syncWindow.ShowDialog();
     
+    if (!syncWindow.Synced) return;
     MessageBox.Show(
         "Sync completed! You can now log in with your credentials.",
         "Sync Complete",

@@ -28,7 +28,7 @@ namespace IxlaVel.Desktop
             var priceText = TxtBasePrice.Text?.Trim();
             if (!string.IsNullOrWhiteSpace(priceText))
             {
-                if (decimal.TryParse(priceText, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out var p))
+                if (decimal.TryParse(priceText, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.CurrentCulture, out var p))
                     BasePricePerPlot = p;
                 else
                 {

@@ -247,6 +247,7 @@ namespace IxlaVel.Desktop.Pages
             if (window.ShowDialog() == true)
             {
                 LoadClients();
+                TxtSearchClient_TextChanged(TxtSearchClient, null!);
             }
         }
 

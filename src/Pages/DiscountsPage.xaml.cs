@@ -7,6 +7,8 @@ namespace IxlaVel.Desktop.Pages
 {
     public partial class DiscountsPage : Page
     {
+        private DiscountDto? _editingDiscount;
+
         public DiscountsPage()
         {
             InitializeComponent();
@@ -53,6 +55,7 @@ namespace IxlaVel.Desktop.Pages
             DpEndDate.SelectedDate = null;
             ChkIsActive.IsChecked = true;
             DiscountsGrid.SelectedItem = null;
+            _editingDiscount = null;
         }
 
         private void BtnSaveDiscount_Click(object sender, RoutedEventArgs e)
@@ -101,7 +104,7 @@ namespace IxlaVel.Desktop.Pages
                 IsActive = ChkIsActive.IsChecked ?? false
             };
 
-            var selectedDiscount = DiscountsGrid.SelectedItem as DiscountDto;
+            var selectedDiscount = _editingDiscount;
             if (selectedDiscount != null)
             {
                 discount.Id = selectedDiscount.Id;
@@ -121,6 +124,7 @@ namespace IxlaVel.Desktop.Pages
             var discount = DiscountsGrid.SelectedItem as DiscountDto;
             if (discount != null)
             {
+                _editingDiscount = discount;
                 TxtDiscountName.Text = discount.Name;
                 TxtDiscountCode.Text = discount.Code;
                 

@@ -26,7 +26,7 @@ namespace IxlaVel.Desktop.Windows
             }
 
             var priceText = TxtPrice.Text?.Trim();
-            if (!decimal.TryParse(priceText, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out var price))
+            if (!decimal.TryParse(priceText, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.CurrentCulture, out var price))
             {
                 MessageBox.Show("Price is not a valid number.", "Validation", MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;

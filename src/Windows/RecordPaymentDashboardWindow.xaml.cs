@@ -121,7 +121,7 @@ namespace IxlaVel.Desktop.Windows
 
                 var clientFullName = reader["FullName"]?.ToString() ?? "";
                 var clientCode = reader["ClientCode"]?.ToString() ?? "";
-                var contractCode = reader["ContractId"]?.ToString() ?? _contractId.Value.ToString();
+                var contractCode = reader["ContractId"] as string ?? _contractId.Value.ToString();
                 var areaName = reader["AreaName"]?.ToString() ?? "";
                 var plotCode = reader["PlotCode"]?.ToString() ?? "";
                 var planType = reader["PlanType"]?.ToString() ?? "Full";
@@ -238,7 +238,7 @@ namespace IxlaVel.Desktop.Windows
                     return;
                 }
 
-                if (decimal.TryParse(input, out decimal numericValue))
+                if (decimal.TryParse(input, out decimal numericValue) && numericValue >= 0)
                 {
                     // Save how many characters, commas aside, stand after the cursor
                     var fromEnd = TxtAmount.Text.Substring(TxtAmount.CaretIndex).Replace(",", "").Length;

@@ -90,7 +90,7 @@ namespace IxlaVel.Desktop.Windows
 
                 _contractStatus = reader["Status"]?.ToString() ?? "Active";
 
-                _contractCode = reader["ContractId"]?.ToString() ?? _contractId.ToString();
+                _contractCode = reader["ContractId"] as string ?? _contractId.ToString();
                 _clientCode = reader["ClientCode"]?.ToString() ?? "";
                 _clientEmail = reader["ClientEmail"]?.ToString() ?? "";
                 _clientPhone = reader["ClientPhone"]?.ToString() ?? "";
@@ -162,7 +162,7 @@ namespace IxlaVel.Desktop.Windows
                     return;
                 }
 
-                if (decimal.TryParse(text, out decimal amount))
+                if (decimal.TryParse(text, out decimal amount) && amount >= 0)
                 {
                     // Store how many characters, commas aside, stand after the cursor
                     int fromEnd = TxtAmount.Text.Substring(TxtAmount.CaretIndex).Replace(",", "").Length;

@@ -9,6 +9,8 @@ namespace IxlaVel.Desktop.Windows
         private readonly ISyncOrchestrator _syncOrchestrator;
         private bool _isSyncing;
 
+        public bool Synced { get; private set; }
+
         public SyncWindow()
         {
             InitializeComponent();
@@ -43,6 +45,7 @@ namespace IxlaVel.Desktop.Windows
                 {
                     TxtStatus.Text = statusText;
                 });
+                Synced = true;
             }
             catch (Exception ex)
             {
